@@ -1,0 +1,26 @@
+using ValvaVel.Models;
+using Microsoft.Toolkit.Mvvm.Input;
+using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using Microsoft.Toolkit.Mvvm.ComponentModel;
+namespace ValvaVel.ViewModels
+{
+    public class USBRemoteViewModel : ObservableRecipient
+    {
+        public string Link
+        {
+            get
+            {
+                if (!ReferenceEquals(GarveraService.ConnectedWith, Machine.DEFAULT))
+                {
+                    return "http://" + GarveraService.ConnectedWith.Ip + "/remote/setup.html";
+                }
+                else
+                {
+                    return "";
+                }
+            }
+        }
+
+        private readonly IGarveraServiceProxy GarveraService = Ioc.Default.GetRequiredService<IGarveraServiceProxy>();
+    }
+}
