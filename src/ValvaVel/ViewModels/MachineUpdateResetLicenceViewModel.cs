@@ -1,11 +1,10 @@
 using System.ComponentModel;
 using System.Windows;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
-using Microsoft.Toolkit.Mvvm.Input;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
 using ValvaVel.Models;
 using ValvaVel.Views;
-using ValvaVel.Helpers;
 using System.IO.Compression;
 using Newtonsoft.Json.Bson;
 

@@ -1,0 +1,16 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace ValvaVel.ViewModels
+{
+    // Asks the main window to open the remote-command view of the connected machine.
+    public struct OpenRemoteCommandViewData
+    {
+    }
+
+    public class OpenRemoteCommmandViewMessage : ValueChangedMessage<OpenRemoteCommandViewData>
+    {
+        public OpenRemoteCommmandViewMessage(OpenRemoteCommandViewData value) : base(value)
+        {
+        }
+    }
+}
