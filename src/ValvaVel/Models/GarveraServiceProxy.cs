@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Timers;
 
 using Newtonsoft.Json;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Garvera;
 
 namespace ValvaVel.Models
@@ -15,6 +15,15 @@ namespace ValvaVel.Models
         public delegate void ServicepDelegate(IntPtr context, [MarshalAs(UnmanagedType.LPStr)] String cStr);
         public delegate void AudioMetersDelegate(IntPtr context, [MarshalAs(UnmanagedType.LPArray, SizeConst = 58)] ChannelMeter[] channels, int size);
         public delegate void OutputDelegate(int level, [MarshalAs(UnmanagedType.LPStr)] String cStr);
+
+        public GarveraServiceProxy()
+        {
+            _connectedWith = Machine.DEFAULT;
+            _serviceDelegate = new ServicepDelegate(ServiceCallback);
+            _audioMetersDelegate = new AudioMetersDelegate(AudioMetersCallback);
+            _outputDelegate = new OutputDelegate(OutputCallback);
+            ValvaVelBridging.RegisterCallbacks(_serviceDelegate, _audioMetersDelegate, _outputDelegate);
+        }
 
         #region Properties
 
@@ -867,7 +876,7 @@ namespace ValvaVel.Models
 
         public void SetVolume(float dB)
         {
-            ValvaVelBridging.SetVolumeByStep(dB);
+            ValvaVelBridging.SetVolume(dB);
         }
 
         public void SetVolumeStepUp()
