@@ -52,12 +52,12 @@ namespace ValvaVel.Views
                 _progressView = new ProgressBarView { Owner = this, DataContext = new UpdatesProgressViewModel() };
                 _progressView.OnCancel += sender => _status.PerformUpdatesProgressCancel();
                 _progressView.OnClose += sender => _status.PerformUpdatesProgressClose();
+                _progressView.Closed += (sender, e) => _progressView = null;
                 _progressView.Show();
             }
-            else if (!_status.DisplayProgressView && _progressView != null)
+            else if (!_status.DisplayProgressView)
             {
-                _progressView.Close();
-                _progressView = null;
+                _progressView?.Close();
             }
         }
 
