@@ -34,15 +34,15 @@ namespace ValvaVel.Tests
             }
         }
 
-        public static Machine NewMachine(string ip, Machine.ConnexionMode mode = Machine.ConnexionMode.WebSocket)
+        public static Machine NewMachine(string ip, Machine.ConnexionMode mode = Machine.ConnexionMode.WebSocket, string name = null)
         {
-            return new Machine("", ip, ip, 0, mode, "", 0, 0, "", "", 0, "", "");
+            return new Machine("", ip, name ?? ip, 0, mode, "", 0, 0, "", "", 0, "", "");
         }
 
         // Connects to the machine at that ip, as IpConnectionView does, and waits for its state.
-        public static Machine Connect(string ip)
+        public static Machine Connect(string ip, string name = null)
         {
-            Machine machine = NewMachine(ip);
+            Machine machine = NewMachine(ip, Machine.ConnexionMode.WebSocket, name);
             Proxy.Connect(machine);
             Wait(() => machine.IsInitialized && machine.CurrentPreset != null && machine.SamplingRate > 0, "the machine at " + ip);
             return machine;
