@@ -33,7 +33,7 @@ namespace Garvera
             public List<KeyValueObject> presets = new List<KeyValueObject>(), profiles = new List<KeyValueObject>();
             public List<UnsignedKeyValueObject> listeningFormats = new List<UnsignedKeyValueObject>();
             public List<string> meters = new List<string>();
-            public bool updating, cancelUpdate;
+            public bool updating, cancelUpdate, upgradingLicence;
         }
 
         private class Release
@@ -79,7 +79,7 @@ namespace Garvera
         {
             if (!File.Exists(DataFile))
             {
-                _output?.Invoke(1, "DNS-SD service not found: " + DataFile);
+                _output?.Invoke(1, "no Garvera network: " + DataFile + " not found");
                 return false;
             }
             Network network = JsonConvert.DeserializeObject<Network>(File.ReadAllText(DataFile));
@@ -352,7 +352,7 @@ namespace Garvera
                 isSoftwareUpdateInProgress = m.updating,
                 isSoftwareUpdateDownloaded = _cache.ContainsKey(release.version),
                 licenseUpdateAvailable = m.licenceUpgrade,
-                isLicenceUpgradeInProgress = false,
+                isLicenceUpgradeInProgress = m.upgradingLicence,
                 m.cmkRefreshRequired
             });
         }
@@ -418,7 +418,9 @@ namespace Garvera
             if (bLicenceUpgrade || bCMKRefresh)
             {
                 // The licence server stand-in refuses every licence.
+                m.upgradingLicence = true;
                 Step("fetchLicence", srpid, 1);
+                m.upgradingLicence = false;
                 Step("fetchLicence", srpid, 102, 1, 13);
             }
         }
