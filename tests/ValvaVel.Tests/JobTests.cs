@@ -82,10 +82,10 @@ namespace ValvaVel.Tests
             Machine nobody = Garvera.NewMachine("127.0.0.9");
             Proxy.Connect(nobody);
 
-            Garvera.Wait(() => nobody.SocketStatusCode == 102, "the Telnet attempt to fail");
-            Assert.Equal(Machine.ConnexionMode.Telnet, nobody.ConnectMode);
+            Garvera.Wait(() => Proxy.Message == "An error occured while connected to Garvera machine ! (no Garvera machine answers at 127.0.0.9)",
+                "the error message");
+            Assert.Equal((102, Machine.ConnexionMode.Telnet), (nobody.SocketStatusCode, nobody.ConnectMode));
             Assert.False(nobody.IsConnected);
-            Assert.Equal("An error occured while connected to Garvera machine ! (no Garvera machine answers at 127.0.0.9)", Proxy.Message);
         }
 
         [Fact]
@@ -135,12 +135,11 @@ namespace ValvaVel.Tests
             status.PropertyChanged += (sender, e) => { lock (raised) raised.Add(e.PropertyName); };
 
             Garvera.Connect("127.0.0.2", "Nova-64");
-            Garvera.Wait(() => status.ConnectedWith.NewSoftwareVersion != null, "the update check");
+            Garvera.Wait(() => status.UpdatesStatusText == "Software available 1.1.0", "the update check");
 
             Assert.True(main.IsConnected && main.IsInitialized && status.IsConnected && status.IsInitialized);
             Assert.Equal("Connected to: Nova-64\nIp Address: 127.0.0.2", status.ConnectionStatusText);
             Assert.Equal("1.0.7", status.ConnectedWith.DisplayVersion);
-            Assert.Equal("Software available 1.1.0", status.UpdatesStatusText);
             Assert.Contains(nameof(GatewayStatusViewModel.ConnectionStatusText), raised);
             Disconnect();
             Assert.Equal("Disconnected", status.ConnectionStatusText);
@@ -279,8 +278,8 @@ namespace ValvaVel.Tests
             Proxy.PerformUpdates(nova);
             Garvera.Wait(() => progress.DisplayCancelButton && progress.IsUpdatesCancellable && gateway.DisplayProgressView, "a cancellable update");
             gateway.PerformUpdatesProgressCancel();
-            Garvera.Wait(() => progress.DisplayCloseButton, "the update stopped");
-            Assert.Equal("An error has occurred ! (code:125)", nova.SoftwareUpdateMessage);
+            Garvera.Wait(() => nova.SoftwareUpdateMessage == "An error has occurred ! (code:125)", "the update stopped");
+            Assert.True(progress.DisplayCloseButton);
             Assert.Equal("1.0.7", nova.DisplayVersion);
 
             List<(string, float)> steps = new List<(string, float)>();
@@ -301,8 +300,8 @@ namespace ValvaVel.Tests
         {
             Machine nova = Garvera.Connect("127.0.0.3");
             GatewayStatusViewModel gateway = new GatewayStatusViewModel();
-            Garvera.Wait(() => nova.IsSoftwareUpdateUpToDate && nova.IsLicenceUpgradeAvailable, "the licence upgrade offered");
-            Assert.Equal("Licence Upgrade available.  (Necessary)", nova.LicenceUpgradeMessage);
+            Garvera.Wait(() => nova.LicenceUpgradeMessage == "Licence Upgrade available.  (Necessary)", "the licence upgrade offered");
+            Assert.True(nova.IsSoftwareUpdateUpToDate && nova.IsLicenceUpgradeAvailable && nova.IsCMKRefreshRequired);
 
             Proxy.PerformUpdates(nova);
 
@@ -321,9 +320,9 @@ namespace ValvaVel.Tests
             Assert.False(main.IsClearCacheEnabled);
 
             Proxy.PerformUpdates(nova);
-            Garvera.Wait(() => main.IsClearCacheEnabled, "the download cached");
+            Garvera.Wait(() => main.ClearCache == "_Clear software update cache (250 MB)", "the download cached");
             Proxy.CancelUpdates(nova);
-            Assert.Equal("_Clear software update cache (250 MB)", main.ClearCache);
+            Assert.True(main.IsClearCacheEnabled);
             Garvera.Wait(() => !nova.IsSoftwareUpdateInProgress, "the update stopped");
 
             Proxy.ClearCache();
