@@ -22,6 +22,7 @@ namespace Garvera
         private const string EuConVersion = "2.2.1";
         private const int StepDelay = 100;
         private const int ECANCELED = 125;
+        private static readonly double[] ProgressSteps = { 0.25, 0.5, 0.75, 1.0 };
 
         private class StubMachine
         {
@@ -160,7 +161,7 @@ namespace Garvera
             Send(new { key = "listeningFormats", m.srpid, values = m.listeningFormats });
             SendCurrentPreset(m);
             SendCurrentProfil(m);
-            Send(new { key = "listeningFormat", m.srpid, value = m.listeningFormat });
+            SendListeningFormat(m);
             Send(new { key = "codecLabel", m.srpid, value = m.codec });
             Send(new { key = "upmixerLabel", m.srpid, value = m.upmixer });
             Send(new { key = "audioStatus", m.srpid, master = true, m.samplingRate, syncError = false });
@@ -232,6 +233,11 @@ namespace Garvera
             Send(new { key = "currentProfil", m.srpid, id = m.currentProfil, name = m.profiles.Find(p => p.Id == m.currentProfil)?.Name });
         }
 
+        private static void SendListeningFormat(StubMachine m)
+        {
+            Send(new { key = "listeningFormat", m.srpid, value = m.listeningFormat });
+        }
+
         private static void SetFlag(string key, Action<StubMachine, bool> change, bool value)
         {
             Command(m => change(m, value), m => Send(new { key, m.srpid, value }));
@@ -248,7 +254,7 @@ namespace Garvera
         public static void SetVolumeRef() => Command(m => m.volume = m.volumeReference, SendVolume);
         public static void LoadPreset(int nPresetNumber) => Command(m => m.currentPreset = nPresetNumber, SendCurrentPreset);
         public static void LoadProfile(int nProfileNumber) => Command(m => m.currentProfil = nProfileNumber, SendCurrentProfil);
-        public static void SetListeningFormat(uint nFormat) => Command(m => m.listeningFormat = nFormat, m => Send(new { key = "listeningFormat", m.srpid, value = m.listeningFormat }));
+        public static void SetListeningFormat(uint nFormat) => Command(m => m.listeningFormat = nFormat, SendListeningFormat);
 
         public static bool IsST2Hifi()
         {
@@ -372,11 +378,11 @@ namespace Garvera
             if (!_cache.ContainsKey(release.version))
             {
                 steps.Add(("download", 2, 0));
-                steps.AddRange(new[] { 0.25, 0.5, 0.75, 1.0 }.Select(p => ("download", 3, p)));
+                steps.AddRange(ProgressSteps.Select(p => ("download", 3, p)));
             }
             steps.Add(("download", 4, 1));
             steps.AddRange(new[] { ("upload", 1, 0.0), ("upload", 2, 0.0) });
-            steps.AddRange(new[] { 0.25, 0.5, 0.75, 1.0 }.Select(p => ("upload", 3, p)));
+            steps.AddRange(ProgressSteps.Select(p => ("upload", 3, p)));
             foreach (var step in steps)
             {
                 if (m.cancelUpdate)
@@ -389,8 +395,7 @@ namespace Garvera
                 if (step.status == 4)
                 {
                     _cache[release.version] = release.sizeMB;
-                    int size = _cache.Values.Sum();
-                    Send(new { key = "cacheSize", value = size, displayValue = size + " MB" });
+                    SendCacheSize();
                 }
             }
             foreach (var (key, status) in new[] { ("upload", 0), ("verifyInstall", 5), ("verifyInstall", 6), ("verifyInstall", 0) })
@@ -437,7 +442,13 @@ namespace Garvera
         public static void ClearCache()
         {
             _cache.Clear();
-            Send(new { key = "cacheSize", value = 0, displayValue = "0 MB" });
+            SendCacheSize();
+        }
+
+        private static void SendCacheSize()
+        {
+            int size = _cache.Values.Sum();
+            Send(new { key = "cacheSize", value = size, displayValue = size + " MB" });
         }
 
         public static void Backup(void* ip, int srpid)
