@@ -102,6 +102,7 @@ namespace ValvaVel.ViewModels
                 OnPropertyChanged(new PropertyChangedEventArgs("IsInitialized"));
                 OnPropertyChanged(new PropertyChangedEventArgs("Message"));
                 OnPropertyChanged(new PropertyChangedEventArgs("DisplayProgressView"));
+                OnPropertyChanged(new PropertyChangedEventArgs("UpdatesStatusText"));
             }
         }
 
@@ -131,14 +132,21 @@ namespace ValvaVel.ViewModels
             else if (e.PropertyName == "IsSoftwareUpdateUpToDate")
             {
                 OnPropertyChanged(new PropertyChangedEventArgs("ConnectedWith"));
+                OnPropertyChanged(new PropertyChangedEventArgs("UpdatesStatusText"));
             }
             else if (e.PropertyName == "IsSoftwareUpdateAvailable")
             {
                 OnPropertyChanged(new PropertyChangedEventArgs("ConnectedWith"));
+                OnPropertyChanged(new PropertyChangedEventArgs("UpdatesStatusText"));
             }
             else if (e.PropertyName == "IsLicenceUpgradeAvailable")
             {
                 OnPropertyChanged(new PropertyChangedEventArgs("ConnectedWith"));
+                OnPropertyChanged(new PropertyChangedEventArgs("UpdatesStatusText"));
+            }
+            else if (e.PropertyName == "UpdatesMessage")
+            {
+                OnPropertyChanged(new PropertyChangedEventArgs("UpdatesStatusText"));
             }
         }
 

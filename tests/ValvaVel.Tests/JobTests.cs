@@ -141,6 +141,7 @@ namespace ValvaVel.Tests
             Assert.Equal("Connected to: Nova-64\nIp Address: 127.0.0.2", status.ConnectionStatusText);
             Assert.Equal("1.0.7", status.ConnectedWith.DisplayVersion);
             Assert.Contains(nameof(GatewayStatusViewModel.ConnectionStatusText), raised);
+            Assert.Contains(nameof(GatewayStatusViewModel.UpdatesStatusText), raised);
             Disconnect();
             Assert.Equal("Disconnected", status.ConnectionStatusText);
         }
@@ -280,6 +281,7 @@ namespace ValvaVel.Tests
             gateway.PerformUpdatesProgressCancel();
             Garvera.Wait(() => nova.SoftwareUpdateMessage == "An error has occurred ! (code:125)", "the update stopped");
             Assert.True(progress.DisplayCloseButton);
+            Assert.Equal("An error has occurred ! (code:125)", progress.Message);
             Assert.Equal("1.0.7", nova.DisplayVersion);
 
             List<(string, float)> steps = new List<(string, float)>();
@@ -290,7 +292,7 @@ namespace ValvaVel.Tests
             Assert.Contains(("Downloading update 50%", 0.5f), steps);
             Assert.Contains(("Install update 100%", 1f), steps);
             Assert.Contains(("Installing update ...", 0.5f), steps);
-            Assert.Equal(("Software available", "1.1.0"), (nova.SoftwareUpdateMessage, nova.DisplayVersion));
+            Assert.Equal(("Software available", "1.1.0"), (progress.Message, nova.DisplayVersion));
             Assert.Equal("Your Garvera is up to date!", status.Title);
             Assert.False(gateway.DisplayProgressView);
         }
@@ -303,11 +305,12 @@ namespace ValvaVel.Tests
             Garvera.Wait(() => nova.LicenceUpgradeMessage == "Licence Upgrade available.  (Necessary)", "the licence upgrade offered");
             Assert.True(nova.IsSoftwareUpdateUpToDate && nova.IsLicenceUpgradeAvailable && nova.IsCMKRefreshRequired);
 
+            UpdatesProgressViewModel progress = new UpdatesProgressViewModel();
             Proxy.PerformUpdates(nova);
 
             Garvera.Wait(() => nova.LicenceUpgradeMessage == "Fetch licence failed !", "the licence refused");
             Assert.False(nova.IsLicenceUpgradeInProgress);
-            Assert.Equal("Fetch licence failed !", gateway.UpdatesStatusText);
+            Assert.Equal(("Fetch licence failed !", "Fetch licence failed !"), (gateway.UpdatesStatusText, progress.Message));
         }
 
         [Fact]

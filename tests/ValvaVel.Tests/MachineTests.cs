@@ -41,16 +41,15 @@ namespace ValvaVel.Tests
 
             machine.CurrentListeningFormatId = 3;
             machine.SoftwareUpdateMessage = "Downloading update 50%";
-            machine.SoftwareUpdateProgress = 0.5f;
             machine.LicenceUpgradeMessage = "Fetch licence failed !";
             machine.LicenceUpgradeProgress = 1f;
 
             Assert.Equal("7.1.4", machine.CurrentListeningFormat.Name);
             Assert.Equal(("Fetch licence failed !", 1f), (machine.UpdatesMessage, machine.UpdatesProgress));
-            machine.IsSoftwareUpdateInProgress = true;
+            machine.SoftwareUpdateProgress = 0.5f;
             Assert.Equal(("Downloading update 50%", 0.5f), (machine.UpdatesMessage, machine.UpdatesProgress));
             Assert.Contains(nameof(Machine.CurrentListeningFormat), raised);
-            Assert.Equal(5, raised.FindAll(name => name == nameof(Machine.UpdatesMessage)).Count);
+            Assert.Equal(4, raised.FindAll(name => name == nameof(Machine.UpdatesMessage)).Count);
 
             Assert.Equal("1.0.7", machine.DisplayVersion);
             machine.ClassId = Machine.GtpType.DMon;

@@ -183,27 +183,30 @@ namespace ValvaVel.Models
         public bool IsSoftwareUpdateAvailable { get => _isSoftwareUpdateAvailable; set => SetProperty(ref _isSoftwareUpdateAvailable, value); }
         public bool IsSoftwareUpdateUpToDate { get => _isSoftwareUpdateUpToDate; set => SetProperty(ref _isSoftwareUpdateUpToDate, value); }
         public bool IsSoftwareUpdateDownloaded { get => _isSoftwareUpdateDownloaded; set => SetProperty(ref _isSoftwareUpdateDownloaded, value); }
-        public bool IsSoftwareUpdateInProgress { get => _isSoftwareUpdateInProgress; set { if (SetProperty(ref _isSoftwareUpdateInProgress, value)) OnUpdatesChanged(); } }
-        public string SoftwareUpdateMessage { get => _softwareUpdateMessage; set { if (SetProperty(ref _softwareUpdateMessage, value)) OnUpdatesChanged(); } }
-        public float SoftwareUpdateProgress { get => _softwareUpdateProgress; set { if (SetProperty(ref _softwareUpdateProgress, value)) OnUpdatesChanged(); } }
+        public bool IsSoftwareUpdateInProgress { get => _isSoftwareUpdateInProgress; set => SetProperty(ref _isSoftwareUpdateInProgress, value); }
+        public string SoftwareUpdateMessage { get => _softwareUpdateMessage; set { if (SetProperty(ref _softwareUpdateMessage, value)) OnUpdatesChanged(false); } }
+        public float SoftwareUpdateProgress { get => _softwareUpdateProgress; set { if (SetProperty(ref _softwareUpdateProgress, value)) OnUpdatesChanged(false); } }
         public string NewSoftwareVersion { get => _newSoftwareVersion; set => SetProperty(ref _newSoftwareVersion, value); }
         public string NewSoftwareVersionReleaseNotesUrl { get => _newSoftwareVersionReleaseNotesUrl; set => SetProperty(ref _newSoftwareVersionReleaseNotesUrl, value); }
         public bool IsLicenceUpgradeAvailable { get => _isLicenceUpgradeAvailable; set => SetProperty(ref _isLicenceUpgradeAvailable, value); }
         public bool IsLicenceUpgradeInProgress { get => _isLicenceUpgradeInProgress; set => SetProperty(ref _isLicenceUpgradeInProgress, value); }
-        public string LicenceUpgradeMessage { get => _licenceUpgradeMessage; set { if (SetProperty(ref _licenceUpgradeMessage, value)) OnUpdatesChanged(); } }
-        public float LicenceUpgradeProgress { get => _licenceUpgradeProgress; set { if (SetProperty(ref _licenceUpgradeProgress, value)) OnUpdatesChanged(); } }
+        public string LicenceUpgradeMessage { get => _licenceUpgradeMessage; set { if (SetProperty(ref _licenceUpgradeMessage, value)) OnUpdatesChanged(true); } }
+        public float LicenceUpgradeProgress { get => _licenceUpgradeProgress; set { if (SetProperty(ref _licenceUpgradeProgress, value)) OnUpdatesChanged(true); } }
         public bool IsCMKRefreshRequired { get => _isCMKRefreshRequired; set => SetProperty(ref _isCMKRefreshRequired, value); }
         public bool IsUpdatesCancellable { get => _isUpdatesCancellable; set => SetProperty(ref _isUpdatesCancellable, value); }
 
-        public string UpdatesMessage => IsSoftwareUpdateInProgress ? SoftwareUpdateMessage : LicenceUpgradeMessage;
-        public float UpdatesProgress => IsSoftwareUpdateInProgress ? SoftwareUpdateProgress : LicenceUpgradeProgress;
+        // The message and progress of the process, software update or licence upgrade, that changed last.
+        public string UpdatesMessage => _isLicenceUpgradeLast ? LicenceUpgradeMessage : SoftwareUpdateMessage;
+        public float UpdatesProgress => _isLicenceUpgradeLast ? LicenceUpgradeProgress : SoftwareUpdateProgress;
 
-        private void OnUpdatesChanged()
+        private void OnUpdatesChanged(bool isLicenceUpgrade)
         {
+            _isLicenceUpgradeLast = isLicenceUpgrade;
             OnPropertyChanged(nameof(UpdatesMessage));
             OnPropertyChanged(nameof(UpdatesProgress));
         }
 
+        private bool _isLicenceUpgradeLast;
         private bool _isSoftwareUpdateAvailable;
         private bool _isSoftwareUpdateUpToDate;
         private bool _isSoftwareUpdateDownloaded;

@@ -28,6 +28,10 @@ namespace ValvaVel.Views
                 return;
             }
             status.GarveraService.PerformUpdates(machine);
+            if (machine.Srpid == status.GarveraService.ConnectedWith.Srpid)
+            {
+                return; // MainWindow shows the connected machine's progress.
+            }
             MachineUpdateProgressViewModel progress = new MachineUpdateProgressViewModel(machine);
             ProgressBarView progressView = new ProgressBarView { Owner = owner, DataContext = progress };
             progressView.OnCancel += sender => progress.GarveraService.CancelUpdates(machine);
