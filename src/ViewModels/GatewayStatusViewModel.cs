@@ -144,7 +144,7 @@ namespace ValvaVel.ViewModels
                 OnPropertyChanged(new PropertyChangedEventArgs("ConnectedWith"));
                 OnPropertyChanged(new PropertyChangedEventArgs("UpdatesStatusText"));
             }
-            else if (e.PropertyName == "UpdatesMessage")
+            else if (e.PropertyName == "UpdatesMessage" || e.PropertyName == "NewSoftwareVersion")
             {
                 OnPropertyChanged(new PropertyChangedEventArgs("UpdatesStatusText"));
             }
