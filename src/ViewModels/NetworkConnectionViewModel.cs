@@ -111,8 +111,7 @@ namespace ValvaVel.ViewModels
         public void CloseSearchGarveraMachines()
         {
             GarveraService.StopLocalNetwork();
-            _timer.Close();
-            _timer = null;
+            _timer.Stop();
         }
 
         private void OnTimedEvent(object source, ElapsedEventArgs e)

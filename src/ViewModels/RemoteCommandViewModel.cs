@@ -134,6 +134,7 @@ namespace ValvaVel.ViewModels
             else if (e.PropertyName == "DisplayVolume")
             {
                 OnPropertyChanged(new PropertyChangedEventArgs("DisplayVolume"));
+                OnPropertyChanged(new PropertyChangedEventArgs("DisplayVolumeUnit"));
             }
             else if (e.PropertyName == "MaxVolume")
             {

@@ -37,6 +37,10 @@ namespace ValvaVel.Tests
             Assert.True(search.SelectedMachineIsValid);
             search.CloseSearchGarveraMachines();
             Assert.False(search.ScanLocalNetworkIsRunning);
+
+            search.SearchGarveraMachines();
+            Assert.True(search.ScanLocalNetworkIsRunning);
+            search.CloseSearchGarveraMachines();
         }
 
         [Fact]
@@ -93,7 +97,12 @@ namespace ValvaVel.Tests
         {
             Settings.Default.lastMachine = "";
             Assert.False(Proxy.HasLastMachine());
+            Settings.Default.lastMachine = null;
+            Assert.False(Proxy.HasLastMachine());
             NetworkConnectionViewModel search = Search();
+            search.AutoConnect = true;
+            Proxy.AutoConnect();
+            Assert.True(search.AutoConnect);
             search.SelectedMachine = search.Machines.Single(machine => machine.Name == "Nova-64");
             search.CloseSearchGarveraMachines();
 
@@ -139,7 +148,7 @@ namespace ValvaVel.Tests
 
             Assert.True(main.IsConnected && main.IsInitialized && status.IsConnected && status.IsInitialized);
             Assert.Equal("Connected to: Nova-64\nIp Address: 127.0.0.2", status.ConnectionStatusText);
-            Assert.Equal("1.0.7", status.ConnectedWith.DisplayVersion);
+            Assert.Equal(("1.0.7", "Locked"), (status.ConnectedWith.DisplayVersion, status.ConnectedWith.ClockStatus));
             Assert.Contains(nameof(GatewayStatusViewModel.ConnectionStatusText), raised);
             Assert.Contains(nameof(GatewayStatusViewModel.UpdatesStatusText), raised);
             Disconnect();
@@ -163,10 +172,13 @@ namespace ValvaVel.Tests
         {
             Machine machine = Garvera.Connect("127.0.0.2");
             RemoteCommandViewModel remote = new RemoteCommandViewModel(machine);
+            List<string> raised = new List<string>();
+            remote.PropertyChanged += (sender, e) => { lock (raised) raised.Add(e.PropertyName); };
             Assert.Equal(("-20.0", "dB", 10f, "PCM"), (remote.DisplayVolume, remote.DisplayVolumeUnit, remote.MaxVolume, remote.CurrentCodecAndCurrentUpmixer));
 
             Proxy.SetVolume(-30);
             Garvera.Wait(() => remote.DisplayVolume == "-30.0", "the volume set");
+            Assert.Contains(nameof(RemoteCommandViewModel.DisplayVolumeUnit), raised);
             Proxy.SetVolumeStepUp();
             Garvera.Wait(() => remote.DisplayVolume == "-29.5", "the volume a step up");
             Proxy.SetVolume(50);
