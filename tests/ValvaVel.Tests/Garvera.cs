@@ -44,7 +44,7 @@ namespace ValvaVel.Tests
         {
             Machine machine = NewMachine(ip, Machine.ConnexionMode.WebSocket, name);
             Proxy.Connect(machine);
-            Wait(() => machine.IsInitialized && machine.CurrentPreset != null && machine.SamplingRate > 0, "the machine at " + ip);
+            Wait(() => machine.IsInitialized && machine.CurrentPreset != null && machine.ClockStatus != null, "the machine at " + ip);
             return machine;
         }
 

@@ -178,7 +178,7 @@ namespace ValvaVel.Tests
 
             Proxy.SetVolume(-30);
             Garvera.Wait(() => remote.DisplayVolume == "-30.0", "the volume set");
-            Assert.Contains(nameof(RemoteCommandViewModel.DisplayVolumeUnit), raised);
+            Garvera.Wait(() => { lock (raised) return raised.Contains(nameof(RemoteCommandViewModel.DisplayVolumeUnit)); }, "DisplayVolumeUnit raised");
             Proxy.SetVolumeStepUp();
             Garvera.Wait(() => remote.DisplayVolume == "-29.5", "the volume a step up");
             Proxy.SetVolume(50);
