@@ -51,7 +51,7 @@ namespace Garvera
         }
 
         private static readonly object _lock = new object();
-        private static GarveraServiceProxy.ServicepDelegate _service;
+        private static GarveraServiceProxy.ServiceDelegate _service;
         private static GarveraServiceProxy.AudioMetersDelegate _audioMeters;
         private static GarveraServiceProxy.OutputDelegate _output;
         private static Network _network = new Network();
@@ -63,7 +63,7 @@ namespace Garvera
 
         private static string DataFile => Path.Combine(AppContext.BaseDirectory, "GarveraNetwork.json");
 
-        public static void RegisterCallbacks(GarveraServiceProxy.ServicepDelegate service, GarveraServiceProxy.AudioMetersDelegate audioMeters, GarveraServiceProxy.OutputDelegate output)
+        public static void RegisterCallbacks(GarveraServiceProxy.ServiceDelegate service, GarveraServiceProxy.AudioMetersDelegate audioMeters, GarveraServiceProxy.OutputDelegate output)
         {
             _service = service;
             _audioMeters = audioMeters;

@@ -223,7 +223,7 @@ namespace ValvaVel.Tests
             Garvera.Connect("127.0.0.2");
             Assert.True(new MainViewModel().HasLiveMeters);
 
-            Proxy.LisetenAudioMeters(true, false);
+            Proxy.ListenAudioMeters(true, false);
             try
             {
                 Garvera.Wait(() => Proxy.AudioMetersChannels == 6 && Proxy.AudioMeters.Length == 6 && Proxy.AudioMeters[0].RmsDb == -20f, "six meters");
@@ -233,7 +233,7 @@ namespace ValvaVel.Tests
             }
             finally
             {
-                Proxy.LisetenAudioMeters(false, false);
+                Proxy.ListenAudioMeters(false, false);
                 Proxy.SetMute(false);
             }
         }

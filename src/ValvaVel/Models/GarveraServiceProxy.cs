@@ -12,14 +12,14 @@ namespace ValvaVel.Models
 {
     class GarveraServiceProxy : ObservableObject, IGarveraServiceProxy
     {
-        public delegate void ServicepDelegate(IntPtr context, [MarshalAs(UnmanagedType.LPStr)] String cStr);
+        public delegate void ServiceDelegate(IntPtr context, [MarshalAs(UnmanagedType.LPStr)] String cStr);
         public delegate void AudioMetersDelegate(IntPtr context, [MarshalAs(UnmanagedType.LPArray, SizeConst = 58)] ChannelMeter[] channels, int size);
         public delegate void OutputDelegate(int level, [MarshalAs(UnmanagedType.LPStr)] String cStr);
 
         public GarveraServiceProxy()
         {
             _connectedWith = Machine.DEFAULT;
-            _serviceDelegate = new ServicepDelegate(ServiceCallback);
+            _serviceDelegate = new ServiceDelegate(ServiceCallback);
             _audioMetersDelegate = new AudioMetersDelegate(AudioMetersCallback);
             _outputDelegate = new OutputDelegate(OutputCallback);
             ValvaVelBridging.RegisterCallbacks(_serviceDelegate, _audioMetersDelegate, _outputDelegate);
@@ -85,8 +85,8 @@ namespace ValvaVel.Models
 
         public string EuConVersion
         {
-            get => _EuConVersion;
-            set => SetProperty(ref _EuConVersion, value);
+            get => _euConVersion;
+            set => SetProperty(ref _euConVersion, value);
         }
 
         public string Message
@@ -97,14 +97,14 @@ namespace ValvaVel.Models
 
         public int CacheSize
         {
-            get => _cachesSize;
-            set => SetProperty(ref _cachesSize, value);
+            get => _cacheSize;
+            set => SetProperty(ref _cacheSize, value);
         }
 
         public string DisplayCacheSize
         {
-            get => _displayCachesSize;
-            set => SetProperty(ref _displayCachesSize, value);
+            get => _displayCacheSize;
+            set => SetProperty(ref _displayCacheSize, value);
         }
 
         string _message = null!;
@@ -114,7 +114,7 @@ namespace ValvaVel.Models
         #region Delegates
 
         private OutputDelegate _outputDelegate = null!;
-        private ServicepDelegate _serviceDelegate = null!;
+        private ServiceDelegate _serviceDelegate = null!;
         private AudioMetersDelegate _audioMetersDelegate = null!;
 
         private void AudioMetersCallback(IntPtr context, ChannelMeter[] channels, int size) 
@@ -161,19 +161,19 @@ namespace ValvaVel.Models
                     }
                     else
                     {
-                        JsonMonitoringValue jsonMarquee = JsonConvert.DeserializeObject<JsonMonitoringValue>(cStr, settings);
-                        if (jsonMarquee != null && jsonMarquee.key == "initialization")
+                        JsonMonitoringValue jsonMonitoring = JsonConvert.DeserializeObject<JsonMonitoringValue>(cStr, settings);
+                        if (jsonMonitoring != null && jsonMonitoring.key == "initialization")
                         {
-                            Machine machine = GetMachine(jsonMarquee.socketUUID);
-                            machine.AdvancedMonitoring = jsonMarquee.advancedMonitoringEnabled;
-                            machine.Srpid = jsonMarquee.srpid;
-                            machine.Version = jsonMarquee.version;
-                            machine.ClassId = (Machine.GtpType)jsonMarquee.classId;
-                            machine.IsInitialized = jsonMarquee.status == 1;
-                            machine.SystemRelease = jsonMarquee.systemRelease;
-                            machine.SystemType = jsonMarquee.systemType;
+                            Machine machine = GetMachine(jsonMonitoring.socketUUID);
+                            machine.AdvancedMonitoring = jsonMonitoring.advancedMonitoringEnabled;
+                            machine.Srpid = jsonMonitoring.srpid;
+                            machine.Version = jsonMonitoring.version;
+                            machine.ClassId = (Machine.GtpType)jsonMonitoring.classId;
+                            machine.IsInitialized = jsonMonitoring.status == 1;
+                            machine.SystemRelease = jsonMonitoring.systemRelease;
+                            machine.SystemType = jsonMonitoring.systemType;
 
-                            if (jsonMarquee.status == 1)
+                            if (jsonMonitoring.status == 1)
                             {
                                 CheckUpdates(machine);
                             }
@@ -270,19 +270,19 @@ namespace ValvaVel.Models
                                         }
                                         else
                                         {
-                                            JsonDisplayValue jsonDispladValue = JsonConvert.DeserializeObject<JsonDisplayValue>(cStr, settings);
-                                            if (jsonDispladValue != null && jsonDispladValue.key == "volume") 
+                                            JsonDisplayValue jsonDisplayValue = JsonConvert.DeserializeObject<JsonDisplayValue>(cStr, settings);
+                                            if (jsonDisplayValue != null && jsonDisplayValue.key == "volume") 
                                             {
-                                                switch (jsonDispladValue.key)
+                                                switch (jsonDisplayValue.key)
                                                 {
                                                     case "volume":
                                                     {
-                                                        Machine[] machines = GetMachines(jsonDispladValue.srpid);
+                                                        Machine[] machines = GetMachines(jsonDisplayValue.srpid);
                                                         for (int i = 0; i < machines.Length; i++)
                                                         {
                                                             Machine machine = machines[i];
-                                                            machine.Volume = jsonDispladValue.value;
-                                                            machine.DisplayVolume = jsonDispladValue.displayValue;
+                                                            machine.Volume = jsonDisplayValue.value;
+                                                            machine.DisplayVolume = jsonDisplayValue.displayValue;
                                                         }
                                                         break;
                                                     }                                        
@@ -723,7 +723,7 @@ namespace ValvaVel.Models
             }
         }
 
-        public void LisetenAudioMeters(bool bListen, bool bPostProcess)
+        public void ListenAudioMeters(bool bListen, bool bPostProcess)
         {
             ValvaVelBridging.ListenAudioMeters(bListen, bPostProcess);
         }
@@ -836,7 +836,7 @@ namespace ValvaVel.Models
         bool _isEuConLoaded = false;
         bool _isEuConLoading = false;
         bool _isEuConLibraryExist = false;
-        string _EuConVersion = null!;
+        string _euConVersion = null!;
 
         public void AutoConnectEuCon()
         {
@@ -1184,8 +1184,8 @@ namespace ValvaVel.Models
             ValvaVelBridging.ClearCache();
         }
 
-        int _cachesSize = 0;
-        string _displayCachesSize = "0 MB";
+        int _cacheSize = 0;
+        string _displayCacheSize = "0 MB";
 
         #endregion
 

@@ -39,7 +39,7 @@ namespace ValvaVel.Models
         void AutoConnect();
         void Connect(Machine machine);
         void Disconnect();
-        void LisetenAudioMeters(bool bListen, bool bPostProcess);
+        void ListenAudioMeters(bool bListen, bool bPostProcess);
 
         void SetVolume(float dB);
         void SetVolumeStepUp();

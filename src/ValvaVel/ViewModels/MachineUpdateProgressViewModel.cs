@@ -28,10 +28,10 @@ namespace ValvaVel.ViewModels
         public MachineUpdateProgressViewModel(Machine machine)
         {
             this._machine = machine;
-            this._machine.PropertyChanged += ConnectedWith_PropertyChanged;
+            this._machine.PropertyChanged += Machine_PropertyChanged;
         }
 
-        private void ConnectedWith_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Machine_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Update Progress UI
             if (e.PropertyName == nameof(Machine.UpdatesMessage))

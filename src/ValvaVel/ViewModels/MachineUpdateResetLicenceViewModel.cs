@@ -29,10 +29,10 @@ namespace ValvaVel.ViewModels
         public MachineUpdateResetLicenceViewModel(Machine machine)
         {
             this._machine = machine;
-            this._machine.PropertyChanged += ConnectedWith_PropertyChanged;
+            this._machine.PropertyChanged += Machine_PropertyChanged;
         }
 
-        private void ConnectedWith_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Machine_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
         }
 

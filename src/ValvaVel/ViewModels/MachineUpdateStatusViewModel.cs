@@ -41,12 +41,12 @@ namespace ValvaVel.ViewModels
         public MachineUpdateStatusViewModel(Machine machine)
         {
             this._machine = machine;
-            this._machine.PropertyChanged += ConnectedWith_PropertyChanged;
+            this._machine.PropertyChanged += Machine_PropertyChanged;
 
             GarveraService.CheckUpdates(machine);
         }
 
-        private void ConnectedWith_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Machine_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (
                    e.PropertyName == nameof(Machine.IsSoftwareUpdateUpToDate)

@@ -61,7 +61,7 @@ namespace ValvaVel.ViewModels
                             Link = string.Format("file:///{0}/Resources/Html/no_webview.htm", basePath);
                             Application.Current.Dispatcher.Invoke(new Action(() =>
                             {
-                                WeakReferenceMessenger.Default.Send(new OpenRemoteCommmandViewMessage(default(OpenRemoteCommandViewData)));
+                                WeakReferenceMessenger.Default.Send(new OpenRemoteCommandViewMessage(default(OpenRemoteCommandViewData)));
                             }));
                         }
                         else

@@ -21,7 +21,7 @@ namespace ValvaVel.ViewModels
         public RemoteCommandViewModel(Machine machine)
         {
             _machine = machine;
-            _machine.PropertyChanged += ConnectedWith_PropertyChanged;
+            _machine.PropertyChanged += Machine_PropertyChanged;
 
             TogglePresetsCommand = new RelayCommand(TogglePresetsProcess);
             ToggleProfilsCommand = new RelayCommand(ToggleProfilsProcess);
@@ -121,7 +121,7 @@ namespace ValvaVel.ViewModels
             }
         }
 
-        private void ConnectedWith_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Machine_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "IsMuted")
             {

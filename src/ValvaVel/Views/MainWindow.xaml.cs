@@ -25,7 +25,7 @@ namespace ValvaVel.Views
             _status.PropertyChanged += Status_PropertyChanged;
             _monitoring.PropertyChanged += Monitoring_PropertyChanged;
             _metersTimer.Tick += (sender, e) => MetersList.ItemsSource = _main.GarveraService.AudioMeters;
-            WeakReferenceMessenger.Default.Register<OpenRemoteCommmandViewMessage>(this, (recipient, message) => OpenRemoteCommand());
+            WeakReferenceMessenger.Default.Register<OpenRemoteCommandViewMessage>(this, (recipient, message) => OpenRemoteCommand());
         }
 
         private void Monitoring_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -88,7 +88,7 @@ namespace ValvaVel.Views
         private void LiveMeters_Changed(object sender, RoutedEventArgs e)
         {
             bool listen = ((CheckBox)sender).IsChecked == true;
-            _main.GarveraService.LisetenAudioMeters(listen, false);
+            _main.GarveraService.ListenAudioMeters(listen, false);
             if (listen)
             {
                 _metersTimer.Start();

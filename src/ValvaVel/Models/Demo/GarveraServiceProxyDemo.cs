@@ -157,7 +157,7 @@ namespace ValvaVel.Models.Demo
             throw new NotImplementedException();
         }
 
-        public void LisetenAudioMeters(bool bListen, bool bPostProcess)
+        public void ListenAudioMeters(bool bListen, bool bPostProcess)
         {
             throw new NotImplementedException();
         }

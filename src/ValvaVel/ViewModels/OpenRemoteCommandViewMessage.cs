@@ -7,9 +7,9 @@ namespace ValvaVel.ViewModels
     {
     }
 
-    public class OpenRemoteCommmandViewMessage : ValueChangedMessage<OpenRemoteCommandViewData>
+    public class OpenRemoteCommandViewMessage : ValueChangedMessage<OpenRemoteCommandViewData>
     {
-        public OpenRemoteCommmandViewMessage(OpenRemoteCommandViewData value) : base(value)
+        public OpenRemoteCommandViewMessage(OpenRemoteCommandViewData value) : base(value)
         {
         }
     }
