@@ -1170,7 +1170,6 @@ namespace ValvaVel.Models
         {
             new System.Threading.Thread(delegate ()
             {
-                IntPtr ipPtr = Marshal.StringToHGlobalAnsi(machine.Ip);
                 ValvaVelBridging.CancelUpdates(machine.Srpid);
             }).Start();
         }

@@ -1,13 +1,7 @@
 using System.ComponentModel;
-using System.Windows;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ValvaVel.Models;
-using ValvaVel.Views;
-using System;
-using System.IO.Compression;
-using Newtonsoft.Json.Bson;
 
 namespace ValvaVel.ViewModels
 {

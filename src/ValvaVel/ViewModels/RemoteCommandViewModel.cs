@@ -82,8 +82,7 @@ namespace ValvaVel.ViewModels
         {
             get
             {
-                int numColumn = 0;
-                numColumn++;
+                int numColumn = 1;
                 if (_machine.Has(Machine.Functionnality.MetaPresets))
                 {
                     numColumn++;
