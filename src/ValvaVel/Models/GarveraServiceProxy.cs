@@ -666,7 +666,7 @@ namespace ValvaVel.Models
 
         public bool HasLastMachine()
         {
-            Machine machineSaved = JsonConvert.DeserializeObject<Machine>(Properties.Settings.Default.lastMachine ?? "");
+            Machine machineSaved = JsonConvert.DeserializeObject<Machine>(Properties.Settings.Default.lastMachine);
             return machineSaved != null;
         }
         public void AutoConnect()
@@ -675,7 +675,7 @@ namespace ValvaVel.Models
             {
                 try
                 {
-                    Machine machineSaved = JsonConvert.DeserializeObject<Machine>(Properties.Settings.Default.lastMachine ?? "");
+                    Machine machineSaved = JsonConvert.DeserializeObject<Machine>(Properties.Settings.Default.lastMachine);
                     if (machineSaved != null)
                     {
                         this.Connect(machineSaved);

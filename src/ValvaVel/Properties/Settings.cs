@@ -10,7 +10,7 @@ namespace ValvaVel.Properties
         [DefaultSettingValue("")]
         public string lastMachine
         {
-            get => (string)this[nameof(lastMachine)];
+            get => (string)this[nameof(lastMachine)] ?? "";
             set => this[nameof(lastMachine)] = value;
         }
 
